@@ -403,6 +403,7 @@ public partial class App : Application
             // holding open sockets across sleep/wake and network changes.
             var http = new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(5) });
             http.Timeout = TimeSpan.FromSeconds(30);
+            http.BaseAddress = new Uri(options.BooksUrl);
             return new BooksApi(http);
         });
         builder.Services.AddSingleton<IDeviceTokenProvider, DeviceTokenProvider>();

@@ -713,6 +713,8 @@ public sealed partial class HomeViewModel : ObservableObject
         await ShowReceiptAsync(saved, copy: false);
     }
 
+    public Task OpenCopyAsync(SaleRecord sale) => ShowReceiptAsync(sale, copy: true);
+
     private async Task ShowReceiptAsync(SaleRecord sale, bool copy)
     {
         _current = sale;

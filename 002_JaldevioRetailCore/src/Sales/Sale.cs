@@ -14,11 +14,11 @@ public static class SaleBuilder
     {
         var totals = cart.Totals();
         var status = Tender.Status(totals.TotalMinor + tipMinor, payments);
-        if (cart.IsEmpty || payments.Count == 0 || !status.IsComplete)
+        if (cart.IsEmpty || !status.IsComplete)
             return null;
         var cash = payments.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.AmountMinor);
         return new SaleRecord(saleId, "", shiftId, at, cashierId, cashierName, cart.Lines.ToList(), payments.ToList(),
-            totals, tipMinor, payments[^1].Method, Math.Min(status.ChangeMinor, cash), catalogueVersion);
+            totals, tipMinor, payments.LastOrDefault()?.Method ?? PaymentMethod.Cash, Math.Min(status.ChangeMinor, cash), catalogueVersion);
     }
 }
 

@@ -41,7 +41,7 @@ public class SyncTests
         db.GetRequiredService<IDeviceStore>().SaveAsync(new(Guid.NewGuid(), "Till 1", "Kampala Road", Encoding.UTF8.GetBytes("tok")));
 
     [Fact]
-    public async Task Pairing_then_sync_brings_products_and_staff_and_asks_from_the_stored_version()
+    public async Task PairingThenSyncBringsProductsAndStaffAndAsksFromTheStoredVersion()
     {
         using var db = new TestDb();
         var manager = Guid.NewGuid();
@@ -87,7 +87,7 @@ public class SyncTests
     }
 
     [Fact]
-    public async Task Outbox_goes_in_order_and_stops_at_the_first_failure()
+    public async Task OutboxGoesInOrderAndStopsAtTheFirstFailure()
     {
         using var db = new TestDb();
         await Paired(db);
@@ -115,7 +115,7 @@ public class SyncTests
     }
 
     [Fact]
-    public async Task Unpaired_unreachable_and_refused_syncs_say_so()
+    public async Task UnpairedUnreachableAndRefusedSyncsSaySo()
     {
         using var db = new TestDb();
         var (sync, _) = Wire(db, new Books((_, _) => throw new HttpRequestException("No route to host")));
@@ -138,7 +138,7 @@ public class SyncTests
     }
 
     [Fact]
-    public async Task Update_check_compares_with_the_minimum_and_the_latest()
+    public async Task UpdateCheckComparesWithTheMinimumAndTheLatest()
     {
         async Task<UpdateStatus> Check(string mine, string url)
         {

@@ -57,9 +57,9 @@ public sealed partial class ReturnViewModel(ISaleStore sales, TillSession sessio
             SaleLine = $"No sale has receipt number {receipt}.";
             return;
         }
-        var back = (await sales.ReturnsForSaleAsync(_sale.SaleId)).SelectMany(r => r.Lines).ToList();
+        var earlier = await sales.ReturnsForSaleAsync(_sale.SaleId);
         foreach (var line in _sale.Lines)
-            Rows.Add(new ReturnRow(line, line.Quantity - back.Where(b => b.LineId == line.LineId).Sum(b => b.Quantity)));
+            Rows.Add(new ReturnRow(line, ReturnRules.Left(line, earlier)));
         SaleLine = $"{_sale.ReceiptNo}, {_sale.At.ToLocalTime():dd MMM HH:mm}, {MoneyText.Format(_sale.Totals.TotalMinor)}";
     }
 

@@ -12,6 +12,10 @@ public sealed record ReturnRecord(Guid ReturnId, Guid SaleId, string ReceiptNo, 
 
 public static class ReturnRules
 {
+    /// <summary>How much of a sold line can still come back after the earlier returns.</summary>
+    public static decimal Left(CartLine line, IEnumerable<ReturnRecord> earlier) =>
+        line.Quantity - earlier.SelectMany(r => r.Lines).Where(l => l.LineId == line.LineId).Sum(l => l.Quantity);
+
     /// <summary>
     /// Each line refunds its share of what was paid for it: net x quantity / sold quantity, and its VAT alike.
     /// <paramref name="quantities"/> is keyed by the sale's line id.
@@ -28,7 +32,7 @@ public static class ReturnRules
             var quantity = quantities.GetValueOrDefault(line.LineId);
             if (quantity <= 0)
                 continue;
-            var left = line.Quantity - earlier.SelectMany(r => r.Lines).Where(l => l.LineId == line.LineId).Sum(l => l.Quantity);
+            var left = Left(line, earlier);
             if (quantity > left)
                 return (null, $"Only {MoneyText.Quantity(left)} of {line.Name} can still be returned.");
             lines.Add(new ReturnLine(line.LineId, line.ProductId, line.Name, quantity,

@@ -41,11 +41,13 @@ public sealed class SignInService(ICashierStore people, TimeProvider clock)
 
     private readonly ConcurrentDictionary<Guid, (int Wrong, DateTimeOffset Until)> _tries = new();
 
-    public async Task<SignInResult> SignInAsync(Guid userId, string pin)
+    public async Task<SignInResult> SignInAsync(Guid userId, string pin) => await CheckAsync(await people.GetAsync(userId), pin);
+
+    private async Task<SignInResult> CheckAsync(CashierRecord? person, string pin)
     {
-        var person = await people.GetAsync(userId);
         if (person is null)
             return new SignInResult(SignInStatus.Unknown);
+        var userId = person.UserId;
 
         var now = clock.GetUtcNow();
         var tries = _tries.GetValueOrDefault(userId);
@@ -88,6 +90,6 @@ public sealed class SignInService(ICashierStore people, TimeProvider clock)
         var person = await people.GetAsync(userId);
         if (person is not null && !TillRoles.CanApproveOverrides(TillRoles.Parse(person.Role)))
             return new SignInResult(SignInStatus.NotAllowed);
-        return await SignInAsync(userId, pin);
+        return await CheckAsync(person, pin);
     }
 }

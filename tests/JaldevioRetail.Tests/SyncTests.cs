@@ -156,6 +156,7 @@ public class SyncTests
         var available = await Check("2.0.1", "http://downloads.example.com/till");
         Assert.Equal((UpdateState.Available, "2.1.0"), (available.State, available.Latest));
         Assert.False(available.CanDownload);
-        Assert.Equal(UpdateState.UpToDate, (await Check("2.1.0", "https://downloads.example.com/till")).State);
+        var upToDate = await Check("2.1.0", "https://downloads.example.com/till");
+        Assert.Equal((UpdateState.UpToDate, false), (upToDate.State, upToDate.CanDownload));
     }
 }

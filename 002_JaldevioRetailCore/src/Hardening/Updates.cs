@@ -5,7 +5,7 @@ public enum UpdateState { Unknown, UpToDate, Available, Required }
 public sealed record UpdateStatus(UpdateState State, string? Latest, string? DownloadUrl)
 {
     public bool ShowNotice => State is UpdateState.Available or UpdateState.Required;
-    public bool CanDownload => UpdateRules.IsSafeLink(DownloadUrl);
+    public bool CanDownload => ShowNotice && UpdateRules.IsSafeLink(DownloadUrl);
 }
 
 public static class UpdateRules

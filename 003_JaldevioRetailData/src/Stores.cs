@@ -118,7 +118,7 @@ public sealed class SaleStore(RetailDatabase db) : Store(db), ISaleStore
         var s = tx.Query("SELECT * FROM sales WHERE id = $0", Read, saleId).Single() with { IsVoided = true, VoidReason = reason };
         tx.Exec("UPDATE sales SET voided = 1, void_reason = $1 WHERE id = $0", saleId, reason);
         Stock(tx, s.Lines.Select(l => (l.ProductId, l.Quantity)));
-        Queue(tx, Guid.NewGuid(), "void", s);
+        Queue(tx, Guid.NewGuid(), "void", new { Sale = s, approvedBy, byName, at });
         return s;
     });
 

@@ -54,7 +54,8 @@ public class DataTests
         Assert.Equal(("R000001", "R000002"), (first.ReceiptNo, second.ReceiptNo));
         Assert.Equal(6, (await catalogue.FindByBarcodeAsync("111"))!.Stock);
 
-        var voided = await sales.VoidAsync(first.SaleId, "Test sale", Guid.NewGuid(), "Sam", At);
+        var approver = Guid.NewGuid();
+        var voided = await sales.VoidAsync(first.SaleId, "Test sale", approver, "Sam", At);
         var (refund, _) = ReturnRules.Build((await sales.FindByReceiptAsync("R000002"))!, [],
             new Dictionary<Guid, decimal> { [second.Lines[0].LineId] = 2 }, PaymentMethod.Cash, "Broken", Guid.NewGuid(), shift.ShiftId, "Sam", At);
         await sales.SaveReturnAsync(refund!);
@@ -64,6 +65,9 @@ public class DataTests
 
         var sent = await db.GetRequiredService<IOutboxStore>().PendingAsync(10);
         Assert.Equal(["shift", "sale", "sale", "void", "return"], sent.Select(o => o.Kind));
+        var v = System.Text.Json.JsonDocument.Parse(sent[3].Body).RootElement;
+        Assert.Equal((first.SaleId, approver, "Sam", At), (v.GetProperty("sale").GetProperty("saleId").GetGuid(),
+            v.GetProperty("approvedBy").GetGuid(), v.GetProperty("byName").GetString(), v.GetProperty("at").GetDateTimeOffset()));
         var sum = await shifts.SummariseAsync(shift.ShiftId);
         Assert.Equal((1, 30_000, 1, 10_000, 1, 20_000, 5_000), (sum.SaleCount, sum.CashTakingsMinor, sum.VoidCount, sum.VoidValueMinor,
             sum.ReturnCount, sum.CashRefundsMinor, sum.PaidOutMinor));

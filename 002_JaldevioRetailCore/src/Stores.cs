@@ -66,7 +66,7 @@ public interface ISyncStateStore
     Task SaveAsync(SyncStateRecord state);
 }
 
-public sealed record DeviceRecord(Guid DeviceId, string TillName, string OutletName, byte[] ProtectedToken);
+public sealed record DeviceRecord(Guid DeviceId, string TillName, string OutletName, byte[] Token);
 
 public interface IDeviceStore
 {

@@ -191,7 +191,7 @@ public sealed class DeviceStore(RetailDatabase db) : Store(db), IDeviceStore
         r => new DeviceRecord(r.GetGuid(0), r.GetString(1), r.GetString(2), r.GetFieldValue<byte[]>(3))).FirstOrDefault());
 
     public Task SaveAsync(DeviceRecord d) =>
-        Write(tx => tx.Exec("INSERT OR REPLACE INTO device VALUES(1, $0, $1, $2, $3)", d.DeviceId, d.TillName, d.OutletName, d.ProtectedToken));
+        Write(tx => tx.Exec("INSERT OR REPLACE INTO device VALUES(1, $0, $1, $2, $3)", d.DeviceId, d.TillName, d.OutletName, d.Token));
 }
 
 public sealed class AuditLog(RetailDatabase db) : Store(db), IAuditLog

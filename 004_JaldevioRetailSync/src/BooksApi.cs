@@ -75,15 +75,17 @@ public interface IDeviceTokenProvider
     Task<string?> GetTokenAsync();
 }
 
-public sealed class DeviceTokenProvider(IDeviceStore devices, ISecretProtector protector) : IDeviceTokenProvider
+// The token is kept unsealed: the database is already encrypted under a key sealed for this Windows user,
+// and a second seal would not survive a recovery-key restore on another computer.
+public sealed class DeviceTokenProvider(IDeviceStore devices) : IDeviceTokenProvider
 {
     public async Task<string?> GetTokenAsync() =>
-        await devices.GetAsync() is { } d ? Encoding.UTF8.GetString(protector.Unprotect(d.ProtectedToken)) : null;
+        await devices.GetAsync() is { } d ? Encoding.UTF8.GetString(d.Token) : null;
 }
 
 public sealed record PairingResult(bool Ok, string Message);
 
-public sealed class PairingService(IBooksApi api, IDeviceStore devices, ISecretProtector protector, ITillSyncService sync)
+public sealed class PairingService(IBooksApi api, IDeviceStore devices, ITillSyncService sync)
 {
     public async Task<PairingResult> PairAsync(string code, CancellationToken ct = default)
     {
@@ -98,7 +100,7 @@ public sealed class PairingService(IBooksApi api, IDeviceStore devices, ISecretP
         }
         if (reply is null)
             return new(false, "Jaldevio Books does not know that code. Check it with the office and type it again.");
-        await devices.SaveAsync(new(reply.DeviceId, reply.TillName, reply.OutletName, protector.Protect(Encoding.UTF8.GetBytes(reply.Token))));
+        await devices.SaveAsync(new(reply.DeviceId, reply.TillName, reply.OutletName, Encoding.UTF8.GetBytes(reply.Token)));
         var first = await sync.SyncAsync(ct);
         return new(true, $"This till is paired as {reply.TillName} at {reply.OutletName}."
             + (first.State == SyncState.Synced ? "" : " " + first.Message));

@@ -6,6 +6,13 @@ using Jaldevio.Retail.Data;
 
 public class DataTests
 {
+    /// <summary>Stands in for DPAPI under another Windows user: it seals differently from PlainProtector.</summary>
+    sealed class OtherUserProtector : ISecretProtector
+    {
+        public byte[] Protect(byte[] data) => data.Select(b => (byte)~b).ToArray();
+        public byte[] Unprotect(byte[] data) => Protect(data);
+    }
+
     static readonly DateTimeOffset At = new(2026, 3, 2, 8, 0, 0, TimeSpan.Zero);
     static CatalogueEntry P(string name, string? code, bool active = true) => new(Guid.NewGuid(), name, code, 10_000, 18, active, false, 10);
 
@@ -121,6 +128,7 @@ public class DataTests
     {
         using var db = new TestDb();
         await db.GetRequiredService<ICatalogueStore>().UpsertAsync([P("Soap", "111")]);
+        await db.GetRequiredService<IDeviceStore>().SaveAsync(new(Guid.NewGuid(), "Till 1", "Kampala Road", Encoding.UTF8.GetBytes("tok")));
         var folder = Path.Combine(db.Folder, "backups");
         db.GetRequiredService<DatabaseMaintenance>().Backup(folder);
         var key = RecoveryKey.Create();
@@ -131,11 +139,12 @@ public class DataTests
         Assert.False(RecoveryRestore.Restore(folder, RecoveryKey.Create(), target.DatabasePath, target.KeyFile, recovery, new PlainProtector()).Restored);
         Assert.False(File.Exists(target.DatabasePath));
 
-        var outcome = RecoveryRestore.Restore(folder, key.ToLower(), target.DatabasePath, target.KeyFile, recovery, new PlainProtector());
+        var outcome = RecoveryRestore.Restore(folder, key.ToLower(), target.DatabasePath, target.KeyFile, recovery, new OtherUserProtector());
         Assert.True(outcome.Restored, outcome.Message);
-        var restored = new RetailDatabase(target, new PlainProtector());
+        var restored = new RetailDatabase(target, new OtherUserProtector());
         restored.Initialize();
         Assert.Equal(1, await new CatalogueStore(restored).CountAsync());
+        Assert.Equal("tok", await new Jaldevio.Retail.Sync.DeviceTokenProvider(new DeviceStore(restored)).GetTokenAsync());
         Assert.True(File.Exists(recovery));
     }
 

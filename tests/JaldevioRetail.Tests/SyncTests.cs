@@ -31,7 +31,7 @@ public class SyncTests
     static (TillSyncService Sync, OutboxSender Outbox) Wire(TestDb db, Books books)
     {
         var api = Api(books);
-        var tokens = new DeviceTokenProvider(db.GetRequiredService<IDeviceStore>(), db.GetRequiredService<ISecretProtector>());
+        var tokens = new DeviceTokenProvider(db.GetRequiredService<IDeviceStore>());
         var outbox = new OutboxSender(db.GetRequiredService<IOutboxStore>(), api, tokens);
         return (new TillSyncService(api, tokens, db.GetRequiredService<ICatalogueStore>(), db.GetRequiredService<ICashierStore>(),
             db.GetRequiredService<ISyncStateStore>(), outbox, TimeProvider.System), outbox);
@@ -61,7 +61,7 @@ public class SyncTests
             _ => Json(new { version = 7, products = Array.Empty<object>(), staff = Array.Empty<object>() }),
         });
         var (sync, _) = Wire(db, books);
-        var pairing = new PairingService(Api(books), db.GetRequiredService<IDeviceStore>(), db.GetRequiredService<ISecretProtector>(), sync);
+        var pairing = new PairingService(Api(books), db.GetRequiredService<IDeviceStore>(), sync);
 
         var result = await pairing.PairAsync("KLA-4821");
 

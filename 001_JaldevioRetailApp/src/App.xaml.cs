@@ -255,6 +255,15 @@ public partial class App : Application
             // Exit code 3: the file is left untouched so a newer version can still open it.
             Shutdown(3);
         }
+        catch (Exception ex)
+        {
+            // Any other failure, such as the host not starting: marked handled further on, it
+            // would leave a till with no window holding the instance mutex.
+            CloseSplash();
+            Log.Fatal(ex, "The till could not start");
+            MessageBox.Show($"Jaldevio Retail could not start.\n\n{ex.Message}", "Jaldevio Retail", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown(5);
+        }
         finally
         {
             // Failures are dealt with above, with a window of their own. If the
@@ -448,21 +457,23 @@ public partial class App : Application
         return builder.Build();
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
+        // Waited for here: an await would return to a dispatcher that is shutting down and never
+        // come back, leaving the log unflushed and the host undisposed.
         if (_host != null)
         {
             // Hosted services get three seconds to stop; a failure here must not stop the log
-            // flush and mutex release below.
-            try { await _host.StopAsync(TimeSpan.FromSeconds(3)); } catch { }
+            // flush and mutex release below. Stopped off the UI thread, which is blocked meanwhile.
+            try { Task.Run(() => _host.StopAsync(TimeSpan.FromSeconds(3))).GetAwaiter().GetResult(); } catch { }
             _host.Dispose();
         }
 
         Log.Information("Jaldevio Retail closed");
-        await Log.CloseAndFlushAsync();
+        Log.CloseAndFlush();
 
         // Release throws ApplicationException when this thread does not own the mutex, for example
-        // because OnExit resumed on another thread after the awaits.
+        // when it was abandoned.
         try { _instance?.ReleaseMutex(); } catch (ApplicationException) { /* mutex already released or abandoned */ }
         _instance?.Dispose();
 

@@ -953,12 +953,21 @@ public sealed partial class HomeViewModel : ObservableObject
 
     private async System.Threading.Tasks.Task LoadAsync()
     {
-        var device = await _device.GetAsync();
-        _tillName = device?.TillName ?? "";
-        TillLine = device is null ? "" : device.TillName + " - " + device.OutletName;
-        await RefreshCountsAsync();
-        // Only the first page is loaded; the rest follows as the cashier scrolls.
-        await SearchAsync();
+        try
+        {
+            var device = await _device.GetAsync();
+            _tillName = device?.TillName ?? "";
+            TillLine = device is null ? "" : device.TillName + " - " + device.OutletName;
+            await RefreshCountsAsync();
+            // Only the first page is loaded; the rest follows as the cashier scrolls.
+            await SearchAsync();
+        }
+        catch (System.Exception ex)
+        {
+            // Shown and logged, and the shift below still loads: nothing awaits this method.
+            Serilog.Log.Warning(ex, "The sell page could not read the till's data");
+            Notice = "The till's data could not be read: " + ex.Message;
+        }
         await Shift.LoadAsync();
         await RefreshHealthAsync();
 

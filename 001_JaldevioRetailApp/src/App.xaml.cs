@@ -23,7 +23,7 @@ public partial class App : Application
     private Mutex? _instance;
 
     /// <summary>The splash, from the first instant to the first screen.</summary>
-    private static Views.SplashWindow? _splash;
+    private static SplashWindow? _splash;
 
     private async Task StatusAsync(string text)
     {
@@ -106,7 +106,7 @@ public partial class App : Application
             Directory.CreateDirectory(AppPaths.Folder);
             Log.Logger = new LoggerConfiguration()
                 .WriteTo.File(Path.Combine(AppPaths.Logs, "till-.log"),
-                    rollingInterval: Serilog.RollingInterval.Day,
+                    rollingInterval: RollingInterval.Day,
                     fileSizeLimitBytes: 1024L * 1024 * 1024,
                     retainedFileCountLimit: 14,
                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
@@ -295,7 +295,7 @@ public partial class App : Application
             {
                 Log.Error("The database failed its check: {Message}", check.Message);
                 // Returns false unless a restore succeeds, so a damaged file is never opened.
-                return OfferRestore(maintenance, backupFolders, $"The till's data file is damaged.");
+                return OfferRestore(maintenance, backupFolders, "The till's data file is damaged.");
             }
         }
         else if (backupFolders.SelectMany(maintenance.ListBackups).Any())
@@ -306,7 +306,7 @@ public partial class App : Application
             Log.Warning("The database file is missing but backups exist");
             // Declining or finding no backup still lets the till start fresh here, because
             // mayContinueWithoutRestore is true.
-            if (!OfferRestore(maintenance, backupFolders, $"The till's data file is missing, but there are backups of it.", mayContinueWithoutRestore: true))
+            if (!OfferRestore(maintenance, backupFolders, "The till's data file is missing, but there are backups of it.", mayContinueWithoutRestore: true))
             {
                 return false;
             }
@@ -403,7 +403,7 @@ public partial class App : Application
         builder.Services.AddSingleton(options);
         builder.Services.AddSingleton(TimeProvider.System);
 
-        builder.Services.AddSingleton<ISecretProtector, Services.DpapiProtector>();
+        builder.Services.AddSingleton<ISecretProtector, DpapiProtector>();
         builder.Services.AddRetailData(new RetailDatabaseOptions(AppPaths.Database, AppPaths.KeyFile));
 
         builder.Services.AddSingleton<IBooksApi>(_ =>
@@ -438,7 +438,7 @@ public partial class App : Application
         builder.Services.AddSingleton<Jaldevio.Retail.Core.Staff.SignInService>();
 
         builder.Services.AddSingleton<IPrintTransportFactory, PrintTransportFactory>();
-        builder.Services.AddSingleton<Jaldevio.Retail.Core.Printing.IPrinterDiscovery, PrinterDiscovery>();
+        builder.Services.AddSingleton<IPrinterDiscovery, PrinterDiscovery>();
         builder.Services.AddSingleton<ReceiptPrinting>();
 
         builder.Services.AddSingleton<TillSession>();

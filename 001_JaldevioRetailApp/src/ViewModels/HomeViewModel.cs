@@ -33,7 +33,7 @@ public sealed partial class HomeViewModel : ObservableObject
     private readonly SyncLoop _loop;
     private readonly TillSession _session;
     private readonly Navigator _nav;
-    private readonly System.TimeProvider _clock;
+    private readonly TimeProvider _clock;
     private readonly IAuditLog _audit;
     private readonly UpdateCheckService _updates;
     /// <summary>
@@ -42,7 +42,7 @@ public sealed partial class HomeViewModel : ObservableObject
     /// </summary>
     private readonly System.Windows.Threading.DispatcherTimer _healthTimer = new()
     {
-        Interval = System.TimeSpan.FromMinutes(2),
+        Interval = TimeSpan.FromMinutes(2),
     };
     private readonly TillHealthService _health;
     private readonly Cart _cart = new();
@@ -97,7 +97,7 @@ public sealed partial class HomeViewModel : ObservableObject
     public HomeViewModel(ICatalogueStore catalogue, ICashierStore people, ISaleStore sales,
         ISyncStateStore state, IDeviceStore device, ReceiptPrinting printing, SignInService signIn,
         ITillSyncService sync, SyncLoop loop, TillSession session, Navigator nav,
-        System.TimeProvider clock, ShiftViewModel shift, ReturnViewModel returns,
+        TimeProvider clock, ShiftViewModel shift, ReturnViewModel returns,
         TillHealthService health, IAuditLog audit, UpdateCheckService updates)
     {
         _health = health;
@@ -122,8 +122,8 @@ public sealed partial class HomeViewModel : ObservableObject
         _nav = nav;
         _clock = clock;
 
-        Who = $"{session.Person?.DisplayName} ({Jaldevio.Retail.Core.Staff.TillRoles.Label(session.Role)})";
-        IsManager = Jaldevio.Retail.Core.Staff.TillRoles.CanManageStaffPins(session.Role);
+        Who = $"{session.Person?.DisplayName} ({TillRoles.Label(session.Role)})";
+        IsManager = TillRoles.CanManageStaffPins(session.Role);
         SyncLine = sync.Latest.Message;
         ShowLink(BooksLinkRules.From(sync.Latest.State));
         sync.Changed += OnSyncChanged;
@@ -136,7 +136,7 @@ public sealed partial class HomeViewModel : ObservableObject
         _ = LoadAsync();
     }
 
-    public System.Collections.Generic.IReadOnlyList<string> Providers => MobileProviders.All;
+    public IReadOnlyList<string> Providers => MobileProviders.All;
     public string Who { get; }
     public bool IsManager { get; }
     public ObservableCollection<ProductRow> Results { get; } = [];
@@ -150,13 +150,13 @@ public sealed partial class HomeViewModel : ObservableObject
     public ReturnViewModel Returns { get; }
 
     /// <summary>The notes a customer most often hands over, as one-tap buttons.</summary>
-    public System.Collections.Generic.IReadOnlyList<string> Notes { get; } = ["5,000", "10,000", "20,000", "50,000"];
+    public IReadOnlyList<string> Notes { get; } = ["5,000", "10,000", "20,000", "50,000"];
 
     /// <summary>The odd percentages people actually type, as one-tap chips in the dialog.</summary>
-    public System.Collections.Generic.IReadOnlyList<string> Presets { get; } = ["5", "10", "15", "20", "30", "50"];
+    public IReadOnlyList<string> Presets { get; } = ["5", "10", "15", "20", "30", "50"];
 
     /// <summary>Asks the page to put the cursor back in the product box.</summary>
-    public event System.Action? FocusSearchRequested;
+    public event Action? FocusSearchRequested;
 
     // Exactly one of these is true: the page shows one at a time.
     public bool IsSelling => Stage == SellStage.Selling;
@@ -259,7 +259,7 @@ public sealed partial class HomeViewModel : ObservableObject
         // The sign is written separately and the amount is formatted as an absolute value, so
         // rounding down shows as a minus amount. For example, -30 minor units is shown as "-"
         // followed by 30 formatted.
-        RoundingText = (totals.RoundingMinor < 0 ? "-" : "") + MoneyText.Format(System.Math.Abs(totals.RoundingMinor));
+        RoundingText = (totals.RoundingMinor < 0 ? "-" : "") + MoneyText.Format(Math.Abs(totals.RoundingMinor));
         VatText = MoneyText.Format(totals.VatMinor);
         HasVat = totals.VatMinor > 0;
         // The net figure is the subtotal minus discounts minus VAT, which means the subtotal is
@@ -407,7 +407,7 @@ public sealed partial class HomeViewModel : ObservableObject
                 DiscountMessage = result.Status switch
                 {
                     SignInStatus.WrongPin => $"Wrong PIN. {result.TriesLeft} tries left.",
-                    SignInStatus.TemporarilyLocked => $"Locked for {System.Math.Ceiling(result.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
+                    SignInStatus.TemporarilyLocked => $"Locked for {Math.Ceiling(result.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
                     SignInStatus.NotAllowed => "Only a supervisor or manager can approve a discount.",
                     _ => "That approval was not accepted.",
                 };
@@ -450,7 +450,7 @@ public sealed partial class HomeViewModel : ObservableObject
             // Offer a tip only when the receipt settings allow it.
             ShowTip = await _printing.TipsEnabledAsync();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // The settings could not be read: no tip is offered, and the sale itself is
             // still possible.
@@ -610,7 +610,7 @@ public sealed partial class HomeViewModel : ObservableObject
     {
         // Any key other than mobile or card falls back to cash, so the method is always one of the
         // three that IsCash, IsMobile and IsCard test for.
-        PayMethod = key is "mobile" or "card" ? key! : "cash";
+        PayMethod = key is "mobile" or "card" ? key : "cash";
         PayReference = "";
         PayMessage = "";
     }
@@ -690,7 +690,7 @@ public sealed partial class HomeViewModel : ObservableObject
             // The sale is saved before anything else, including the receipt.
             saved = await _sales.SaveAsync(draft);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             PayMessage = "The sale could not be saved: " + ex.Message;
             Busy = false;
@@ -789,7 +789,7 @@ public sealed partial class HomeViewModel : ObservableObject
         FocusSearchRequested?.Invoke();
     }
 
-    public System.Collections.Generic.IReadOnlyList<string> VoidReasons => VoidRules.Reasons;
+    public IReadOnlyList<string> VoidReasons => VoidRules.Reasons;
 
     [RelayCommand]
     private async Task OpenVoidAsync()
@@ -863,7 +863,7 @@ public sealed partial class HomeViewModel : ObservableObject
             VoidMessage = result.Status switch
             {
                 SignInStatus.WrongPin => $"Wrong PIN. {result.TriesLeft} tries left.",
-                SignInStatus.TemporarilyLocked => $"Locked for {System.Math.Ceiling(result.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
+                SignInStatus.TemporarilyLocked => $"Locked for {Math.Ceiling(result.LockedFor?.TotalMinutes ?? 1)} minute(s) after too many wrong PINs.",
                 SignInStatus.NotAllowed => "Only a supervisor or manager can approve a void.",
                 _ => "That approval was not accepted.",
             };
@@ -895,7 +895,7 @@ public sealed partial class HomeViewModel : ObservableObject
             await Shift.RefreshDrawerAsync(adjustOpening: true);
             await ShowReceiptAsync(voided, copy: true);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             VoidMessage = ex.Message;
         }
@@ -924,7 +924,7 @@ public sealed partial class HomeViewModel : ObservableObject
         {
             // The sync is cancelled after 30 seconds, so the cashier sees a timeout message
             // instead of a busy indicator that never ends.
-            using var cts = new CancellationTokenSource(System.TimeSpan.FromSeconds(30));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             var outcome = await _sync.SyncAsync(cts.Token);
             SyncLine = outcome.Message;
             ShowLink(BooksLinkRules.From(outcome.State));
@@ -936,12 +936,12 @@ public sealed partial class HomeViewModel : ObservableObject
             if (IsSelling) // Show the products the sync brought in.
                 await SearchAsync();
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             SyncLine = "Jaldevio Books did not answer in time. You can keep selling; the till tries again by itself.";
             ShowLink(BooksLink.Unreachable);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             SyncLine = "Sync did not finish: " + ex.Message;
         }
@@ -951,7 +951,7 @@ public sealed partial class HomeViewModel : ObservableObject
         }
     }
 
-    private async System.Threading.Tasks.Task LoadAsync()
+    private async Task LoadAsync()
     {
         try
         {
@@ -962,7 +962,7 @@ public sealed partial class HomeViewModel : ObservableObject
             // Only the first page is loaded; the rest follows as the cashier scrolls.
             await SearchAsync();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Shown and logged, and the shift below still loads: nothing awaits this method.
             Serilog.Log.Warning(ex, "The sell page could not read the till's data");
@@ -993,14 +993,14 @@ public sealed partial class HomeViewModel : ObservableObject
                 _ => items[0].Text + $"  (and {items.Count - 1} more: see Settings)",
             };
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Advisory: the till keeps selling whatever the checks say.
             Serilog.Log.Warning(ex, "The health check failed");
         }
     }
 
-    private async System.Threading.Tasks.Task RefreshCountsAsync()
+    private async Task RefreshCountsAsync()
     {
         var count = await _catalogue.CountAsync();
         var state = await _state.GetAsync();
@@ -1040,15 +1040,15 @@ public sealed partial class HomeViewModel : ObservableObject
                 await Task.Delay(120, cts.Token);
             await SearchAsync(cts.Token);
         }
-        catch (System.OperationCanceledException)
+        catch (OperationCanceledException)
         {
             // A newer query replaced this one.
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Serilog.Log.Warning(ex, "The product search failed");
         }
-    }  
+    }
 
     private async Task SearchAsync(CancellationToken ct = default)
     {
@@ -1097,7 +1097,7 @@ public sealed partial class HomeViewModel : ObservableObject
             _matchTotal = page.Total;
             ShowResultsLine(query);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Serilog.Log.Warning(ex, "The next page of products could not be loaded");
         }
@@ -1229,7 +1229,7 @@ public sealed partial class HomeViewModel : ObservableObject
             System.Diagnostics.Process.Start(
                 new System.Diagnostics.ProcessStartInfo(_updateUrl!) { UseShellExecute = true });
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             UpdateText = UpdateText + " (The link could not be opened: " + ex.Message + ")";
         }

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Jaldevio.Retail.App.ViewModels;
-using ScrollViewer = System.Windows.Controls.ScrollViewer;
 
 namespace Jaldevio.Retail.App.Views;
 

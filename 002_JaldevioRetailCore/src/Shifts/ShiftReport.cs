@@ -121,7 +121,7 @@ public static class ShiftReport
             Figure("Closed", When(closedAt));
             if (!string.IsNullOrWhiteSpace(shift.ClosedByName))
             {
-                Figure("By", shift.ClosedByName!);
+                Figure("By", shift.ClosedByName);
             }
         }
 

@@ -873,22 +873,22 @@ public sealed partial class HomeViewModel : ObservableObject
         Busy = true;
         try
         {
-        // One timestamp is used for both the void and its audit entry, so the two records agree.
-        var now = _clock.GetUtcNow();
-        var voided = await _sales.VoidAsync(sale.SaleId, reason, SelectedApprover.UserId,
-            person.DisplayName, now);
+            // One timestamp is used for both the void and its audit entry, so the two records agree.
+            var now = _clock.GetUtcNow();
+            var voided = await _sales.VoidAsync(sale.SaleId, reason, SelectedApprover.UserId,
+                person.DisplayName, now);
 
-        try
-        {
-            // Who corrected what is recorded in the audit log.
-            await _audit.WriteAsync("sale_voided", SelectedApprover.UserId,
-                $"{voided.ReceiptNo} {MoneyText.Format(voided.Totals.TotalMinor)}: {reason} (by {person.DisplayName})", now);
-        }
-        catch
-        {
-            // The void itself is already recorded on the sale; a failed audit entry does
-            // not undo it.
-        }
+            try
+            {
+                // Who corrected what is recorded in the audit log.
+                await _audit.WriteAsync("sale_voided", SelectedApprover.UserId,
+                    $"{voided.ReceiptNo} {MoneyText.Format(voided.Totals.TotalMinor)}: {reason} (by {person.DisplayName})", now);
+            }
+            catch
+            {
+                // The void itself is already recorded on the sale; a failed audit entry does
+                // not undo it.
+            }
 
             // The drawer has to reflect the correction before the cashier gets back to
             // the till, so this is awaited rather than fired.
